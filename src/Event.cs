@@ -365,7 +365,7 @@ namespace Rensator.ORF.TransportAgents
 
         private bool IsExchange2013HealthCheckEmail(OutboundEventProperties props)
         {
-            if (this.runtimeInfo.IsExchange2013InstallationTypeAvailable && this.runtimeInfo.Exchange2013InstallationType != AgentRuntimeInfo.Exchange2013InstallationTypeEnum.None)
+            if (this.runtimeInfo.IsExchange2013InstallationTypeAvailable && this.runtimeInfo.Exchange2013InstallationType != Exchange2013InstallationType.None)
             {
                 // Only process message from the known mailbox move health check probes.
                 if (this.runtimeInfo.IsKnownHealthProbeAddress(props.EnvelopeSender))
