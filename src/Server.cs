@@ -41,7 +41,9 @@ namespace Rensator.ORF.TransportAgents
 
             if (IsServerAlive())
             {
-                Type serverType = Type.GetTypeFromProgID(SERVER_OLE_NAME);
+                // RENSATOR_SERVER_TYPE names a .NET type (assembly-qualified) to create in place of the COM server.
+                string serverTypeName = Environment.GetEnvironmentVariable("RENSATOR_SERVER_TYPE");
+                Type serverType = string.IsNullOrEmpty(serverTypeName) ? Type.GetTypeFromProgID(SERVER_OLE_NAME) : Type.GetType(serverTypeName, true);
                 object serverObj = Activator.CreateInstance(serverType);
 
                 server = new ServerProxy(serverType, serverObj);
@@ -78,7 +80,7 @@ namespace Rensator.ORF.TransportAgents
 
             try
             {
-                result = serverType.InvokeMember(methodName, BindingFlags.InvokeMethod | BindingFlags.IgnoreCase, null, server, parameters);
+                result = serverType.InvokeMember(methodName, BindingFlags.InvokeMethod | BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance, null, server, parameters);
             }
             catch (COMException exception)
             {
@@ -322,7 +324,10 @@ namespace Rensator.ORF.TransportAgents
 
         public void ReleaseServer()
         {
-            Marshal.FinalReleaseComObject(server);
+            if (Marshal.IsComObject(server))
+            {
+                Marshal.FinalReleaseComObject(server);
+            }
         }
     }
 }
