@@ -320,6 +320,32 @@ namespace Rensator.ORF.TransportAgents
         }
 
 
+        /// <summary>
+        /// Queries whether an email is a health check email of a known Exchange 2013 installation,
+        /// which takes the bypass path instead of being filtered.
+        /// </summary>
+        public bool IsExchange2013HealthCheckEmail(string envelopeSender, List<string> envelopeRecipients)
+        {
+            if (IsExchange2013InstallationTypeAvailable && Exchange2013InstallationType != Exchange2013InstallationType.None)
+            {
+                // Only process message from the known mailbox move health check probes.
+                if (IsKnownHealthProbeAddress(envelopeSender))
+                {
+                    // Take the bypass path if the email was sent from a mailbox move health check probe.
+                    return true;
+                }
+
+                if (envelopeRecipients.Count == 1 && IsKnownHealthProbeAddress(envelopeRecipients[0]))
+                {
+                    // Take the bypass path if the single-recipient email was sent to a mailbox move health check probe.
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+
         #region Singleton access
         /// <summary>
         /// Returns the singleton instance for this class.

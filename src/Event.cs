@@ -365,23 +365,7 @@ namespace Rensator.ORF.TransportAgents
 
         private bool IsExchange2013HealthCheckEmail(OutboundEventProperties props)
         {
-            if (this.runtimeInfo.IsExchange2013InstallationTypeAvailable && this.runtimeInfo.Exchange2013InstallationType != Exchange2013InstallationType.None)
-            {
-                // Only process message from the known mailbox move health check probes.
-                if (this.runtimeInfo.IsKnownHealthProbeAddress(props.EnvelopeSender))
-                {
-                    // Take the bypass path if the outbound email was sent from a mailbox move health check probe.
-                    return true;
-                }
-
-                if (props.OutboundEnvelopeRecipients.Count == 1 && this.runtimeInfo.IsKnownHealthProbeAddress(props.OutboundEnvelopeRecipients[0]))
-                {
-                    // Take the bypass path if the single-recipient outbound email was sent to a mailbox move health check probe.
-                    return true;
-                }
-            }
-
-            return false;
+            return this.runtimeInfo.IsExchange2013HealthCheckEmail(props.EnvelopeSender, props.OutboundEnvelopeRecipients);
         }
 
         private void OnRoutedMessageHandler(RoutedMessageEventSource source, QueuedMessageEventArgs e)

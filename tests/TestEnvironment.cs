@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using FilteringServer;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +21,11 @@ namespace Rensator.ORF.TransportAgents.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogFolder);
             Environment.SetEnvironmentVariable("RENSATOR_SERVER_TYPE", typeof(EnterpriseService).AssemblyQualifiedName);
+
+            // The agents read the runtime info once a process: here, that of a 2013 mailbox server.
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\ExchangeServer\v15\HubTransportRole").Close();
+            Assert.True(AgentRuntimeInfo.Instance.IsExchange2013InstallationTypeAvailable);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\ExchangeServer");
         }
 
         // Runs the action with the server stand-in started on these rules; returns what it printed.
