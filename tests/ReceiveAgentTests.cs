@@ -12,7 +12,13 @@ namespace Rensator.ORF.TransportAgents.Tests
 {
     public class ReceiveAgentTests : TestEnvironment
     {
-        readonly SmtpReceiveAgent agent = new VSSmtpReceiveAgentFactory().CreateAgent(new SmtpServer(new AcceptedDomain("inside.example", true)));
+        readonly SmtpReceiveAgent agent;
+
+        // Made here, not in a field initializer, so that the test environment is set up first.
+        public ReceiveAgentTests()
+        {
+            agent = new VSSmtpReceiveAgentFactory().CreateAgent(new SmtpServer(new AcceptedDomain("inside.example", true)));
+        }
 
         static SmtpSession Session(string ip = "192.0.2.7")
         {
