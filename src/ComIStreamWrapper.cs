@@ -6,8 +6,8 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 using System.Runtime.InteropServices.ComTypes;
+using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace Rensator.ORF.TransportAgents
 {
