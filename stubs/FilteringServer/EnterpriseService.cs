@@ -101,12 +101,12 @@ namespace FilteringServer
             }
 
             List<object> answer = new List<object> { false, 250, string.Empty, false, false, false, false, string.Empty };
+            byte[] message = null;
             foreach (Rule rule in matching)
             {
                 if (rule.Action == "tag")
                 {
-                    byte[] message = Tag(ReadAll((IStream)p[11]), rule.Argument);
-                    ((IStream)p[15]).Write(message, message.Length, IntPtr.Zero);
+                    message = Tag(message ?? ReadAll((IStream)p[11]), rule.Argument);
                     answer[4] = true;
                 }
                 else if (rule.Action == "redirect")
@@ -114,6 +114,10 @@ namespace FilteringServer
                     answer.Add(rule.Argument);
                     answer[6] = true;
                 }
+            }
+            if (message != null)
+            {
+                ((IStream)p[15]).Write(message, message.Length, IntPtr.Zero);
             }
             return Answered(matching.Count == 0 ? (object)DBNull.Value : answer.ToArray());
         }
