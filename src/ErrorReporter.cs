@@ -69,7 +69,6 @@ namespace Rensator.ORF.TransportAgents
                 {
                     try
                     {
-                        success = true;
                         server.ReportError(
                             severity,
                             invokingEvent,
@@ -80,6 +79,7 @@ namespace Rensator.ORF.TransportAgents
                             envelopeSender,
                             envelopeRecipients,
                             message);
+                        success = true;
                     }
                     finally
                     {
@@ -92,7 +92,7 @@ namespace Rensator.ORF.TransportAgents
                 // Ignore this.
             }
 
-            // False when creating the server threw or returned null.
+            // False when creating the server threw or returned null, or when ReportError threw.
             return success;
         }
 

@@ -143,18 +143,7 @@ namespace Rensator.ORF.TransportAgents.Tests
         {
             ReceiveCommandEventSource source = null;
 
-            WithServer("", () =>
-            {
-                Environment.SetEnvironmentVariable("RENSATOR_SERVER_TYPE", typeof(OddAnswerServer).AssemblyQualifiedName);
-                try
-                {
-                    source = Rcpt(Session(), Mail(), "bob@inside.example");
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("RENSATOR_SERVER_TYPE", typeof(FilteringServer.EnterpriseService).AssemblyQualifiedName);
-                }
-            });
+            WithServer("", () => WithServerType(typeof(OddAnswerServer), () => source = Rcpt(Session(), Mail(), "bob@inside.example")));
 
             Assert.Null(source.Rejection);
             Assert.Equal(new[] { "Before Arrival Event error. Message: \"Cannot decode actions: source type System.String is not supported.\"." }, OddAnswerServer.Reports);

@@ -36,13 +36,18 @@ namespace Rensator.ORF.TransportAgents.Tests
         }
 
         [Fact]
-        public void AHardInitializationErrorWithNoServerGoesToTheEventLog()
+        public void AHardInitializationErrorThatNoServerTakesGoesToTheEventLog()
         {
-            string message = "Initialization failed " + Guid.NewGuid().ToString("N");
+            string noServer = "Initialization failed " + Guid.NewGuid().ToString("N");
+            string failedCall = "Initialization failed " + Guid.NewGuid().ToString("N");
 
-            ErrorReporter.ReportHardInitializationError(EventSeverity.Error, message);
+            ErrorReporter.ReportHardInitializationError(EventSeverity.Error, noServer);
+            // The server runs, but has no ReportError method, so the call throws.
+            WithServer("", () => WithServerType(typeof(object), () => ErrorReporter.ReportHardInitializationError(EventSeverity.Error, failedCall)));
 
-            Assert.Contains(Directory.GetFiles(EventLogFolder, "*.log", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains(message));
+            string[] logFiles = Directory.GetFiles(EventLogFolder, "*.log", SearchOption.AllDirectories);
+            Assert.Contains(logFiles, file => File.ReadAllText(file).Contains(noServer));
+            Assert.Contains(logFiles, file => File.ReadAllText(file).Contains(failedCall));
         }
 
         [Fact]

@@ -49,5 +49,19 @@ namespace Rensator.ORF.TransportAgents.Tests
             }
             return output.ToString();
         }
+
+        // Runs the action with the agent creating a server of this type in place of the stand-in.
+        protected static void WithServerType(Type serverType, Action action)
+        {
+            Environment.SetEnvironmentVariable("RENSATOR_SERVER_TYPE", serverType.AssemblyQualifiedName);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("RENSATOR_SERVER_TYPE", typeof(EnterpriseService).AssemblyQualifiedName);
+            }
+        }
     }
 }
