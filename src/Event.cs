@@ -179,6 +179,12 @@ namespace Rensator.ORF.TransportAgents
             }
 
             this.emailReadStream = mailItemEventArgs.MailItem.GetMimeReadStream();
+
+            if (this.emailReadRawStream != null)
+            {
+                this.emailReadRawStream.Dispose();
+            }
+
             // Get the full message.
             try
             {
@@ -216,6 +222,12 @@ namespace Rensator.ORF.TransportAgents
             {
                 emailReadStream.Dispose();
                 emailReadStream = null;
+            }
+
+            if (emailReadRawStream != null)
+            {
+                emailReadRawStream.Dispose();
+                emailReadRawStream = null;
             }
 
             if (emailWriteStream != null)

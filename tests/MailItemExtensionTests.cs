@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using Microsoft.Exchange.Data.Transport;
+using Microsoft.Exchange.Data.Transport.Smtp;
 using Xunit;
 
 namespace Rensator.ORF.TransportAgents.Tests
@@ -21,6 +23,22 @@ namespace Rensator.ORF.TransportAgents.Tests
                 Assert.Equal(headers + Environment.NewLine + body, reader.ReadToEnd());
             }
             Assert.Equal(1, streamType);
+        }
+
+        [Fact]
+        public void EndOfDataPropertiesCloseTheirRawStreamOnRefreshAndDispose()
+        {
+            MailItem mailItem = new MailItem(new RoutingAddress("a@example.org"), Encoding.ASCII.GetBytes("Subject: Hello\r\n\r\nBody\r\n"));
+            SmtpSession session = new SmtpSession(new IPEndPoint(IPAddress.Parse("192.0.2.7"), 25), "mx.example.org", AuthenticationSource.Anonymous, false, 42);
+            OnArrivalEventProperties props = new OnArrivalEventProperties(new EndOfDataEventArgs(session, mailItem));
+
+            Stream first = props.EmailReadRawStream;
+            props.Refresh();
+            Stream second = props.EmailReadRawStream;
+            props.Dispose();
+
+            Assert.False(first.CanRead);
+            Assert.False(second.CanRead);
         }
     }
 }
