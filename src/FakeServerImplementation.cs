@@ -239,9 +239,12 @@ namespace Rensator.ORF.TransportAgents
             string message)
         {
             int index = 1;
-            foreach (string recipient in envelopeRecipients)
+            if (envelopeRecipients != null)
             {
-                index++;
+                foreach (string recipient in envelopeRecipients)
+                {
+                    index++;
+                }
             }
         }
 
