@@ -7,7 +7,6 @@
  * take effect together with their enabling flags.
  */
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Rensator.ORF.TransportAgents
 {

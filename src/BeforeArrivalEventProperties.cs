@@ -4,9 +4,7 @@
  * the base, and because the base constructor calls Refresh, a wrong argument type makes
  * construction itself throw.
  */
-using Microsoft.Exchange.Data.Transport;
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 
 namespace Rensator.ORF.TransportAgents

@@ -10,8 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 
-using Microsoft.Exchange.Data.Transport;
-
 namespace Rensator.ORF.TransportAgents
 {
     /// <summary>

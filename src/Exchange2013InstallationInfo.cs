@@ -3,7 +3,6 @@
  * machine registry; only their presence is tested and no values are read. Registry access
  * exceptions propagate, and AgentRuntimeInfo catches them.
  */
-using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 
 namespace Rensator.ORF.TransportAgents

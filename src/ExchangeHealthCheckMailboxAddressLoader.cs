@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
 
 namespace Rensator.ORF.TransportAgents

@@ -7,12 +7,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using Microsoft.Exchange.Data.Transport;
-using Microsoft.Exchange.Data.Transport.Smtp;
 
 namespace Rensator.ORF.TransportAgents
 {

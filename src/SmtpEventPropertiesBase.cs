@@ -6,11 +6,8 @@
  * and call the base version. Derived classes set envelopeSender themselves; the base leaves it
  * empty.
  */
-using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
-using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Rensator.ORF.TransportAgents
 {

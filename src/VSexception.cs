@@ -5,7 +5,6 @@
  * AgentRuntimeInfo.
  */
 using System;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Rensator.ORF.TransportAgents
 {
