@@ -163,9 +163,9 @@ namespace Rensator.ORF.TransportAgents
                 
             this.envelopeRecipients.Clear();
 
-            foreach (EnvelopeRecipient envelopeRecipients in mailItemEventArgs.MailItem.Recipients)
+            foreach (EnvelopeRecipient envelopeRecipient in mailItemEventArgs.MailItem.Recipients)
             {
-                this.envelopeRecipients.Add(envelopeRecipients.Address.ToString());
+                this.envelopeRecipients.Add(envelopeRecipient.Address.ToString());
             }
 
             // We must handle the null value for Message ID.
@@ -303,10 +303,10 @@ namespace Rensator.ORF.TransportAgents
         private static List<string> CollectOutboundRecipientList(QueuedMessageEventArgs e, SmtpServer server)
         {
             List<string> list = new List<string>();
-            foreach (EnvelopeRecipient envelopeRecipients in e.MailItem.Recipients)
+            foreach (EnvelopeRecipient envelopeRecipient in e.MailItem.Recipients)
             {
                 bool bIsAddressInCorporation = false;
-                AcceptedDomain domain = server.AcceptedDomains.Find(envelopeRecipients.Address.DomainPart);
+                AcceptedDomain domain = server.AcceptedDomains.Find(envelopeRecipient.Address.DomainPart);
 
                 if (domain != null)
                 {
@@ -315,7 +315,7 @@ namespace Rensator.ORF.TransportAgents
 
                 if ((domain == null) || ((domain != null) && !bIsAddressInCorporation))
                 {
-                    list.Add(envelopeRecipients.Address.ToString());
+                    list.Add(envelopeRecipient.Address.ToString());
                 }
             }
 
@@ -408,13 +408,13 @@ namespace Rensator.ORF.TransportAgents
                                     , string.Format(@"Outbound Event error. Message: ""{0}""."
                                         , exception.Message));
                             }
-                            catch (Exception exception2)
+                            catch (Exception exception)
                             {
                                 ErrorReporter.ReportError(EventSeverity.Error
                                     , props
                                     , string.Format(@"Unexpected Outbound Event error {0}. Message: ""{1}""."
-                                        , exception2.GetType().Name
-                                        , exception2.Message));
+                                        , exception.GetType().Name
+                                        , exception.Message));
                             }
                         }
                         finally
@@ -424,13 +424,13 @@ namespace Rensator.ORF.TransportAgents
                     }
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 ErrorReporter.ReportError(EventSeverity.Error
                     , InvokingEvent.Outbound
                     , string.Format(@"Unexpected Outbound Event error {0}. Message: ""{1}""."
-                        , exception3.GetType().Name
-                        , exception3.Message));
+                        , exception.GetType().Name
+                        , exception.Message));
             }
         }
 

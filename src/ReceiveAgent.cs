@@ -51,12 +51,12 @@ namespace Rensator.ORF.TransportAgents
                     , eventName
                     , exception.Message));
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
                 report(string.Format(@"Unexpected {0} Event error {1}. Message: ""{2}""."
                     , eventName
-                    , exception2.GetType().Name
-                    , exception2.Message));
+                    , exception.GetType().Name
+                    , exception.Message));
             }
             finally
             {
@@ -102,13 +102,13 @@ namespace Rensator.ORF.TransportAgents
                     }
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 ErrorReporter.ReportError(EventSeverity.Error
                     , InvokingEvent.BeforeArrival
                     , string.Format(@"Unexpected Before Arrival Event error {0}. Message: ""{1}""."
-                        , exception3.GetType().Name
-                        , exception3.Message));
+                        , exception.GetType().Name
+                        , exception.Message));
             }
         }
 
@@ -152,13 +152,13 @@ namespace Rensator.ORF.TransportAgents
                     }
                 }
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
                 ErrorReporter.ReportError(EventSeverity.Error
                     , InvokingEvent.OnArrival
                     , string.Format(@"Unexpected On Arrival Event error {0}. Message: ""{1}""."
-                        , exception3.GetType().Name
-                        , exception3.Message));
+                        , exception.GetType().Name
+                        , exception.Message));
             }
         }
 

@@ -90,9 +90,9 @@ namespace Rensator.ORF.TransportAgents
                 }
                 throw;
             }
-            catch (TargetInvocationException exception2)
+            catch (TargetInvocationException exception)
             {
-                throw new VSAgentException(string.Format("Error calling ORF server method {0} (\"{1}\"). {2}", methodName, exception2.Message, "The ORF Service does not support this version of the ORF Transport Agent. The version of ORF components is probably out of sync."));
+                throw new VSAgentException(string.Format("Error calling ORF server method {0} (\"{1}\"). {2}", methodName, exception.Message, "The ORF Service does not support this version of the ORF Transport Agent. The version of ORF components is probably out of sync."));
             }
 
             return result;
