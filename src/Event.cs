@@ -50,19 +50,14 @@ namespace Rensator.ORF.TransportAgents
             {
                 EncodingOptions encodingOptions = new EncodingOptions("US-ASCII", "en-US", EncodingFlags.None);
                 mailItem.Message.RootPart.Headers.WriteTo(memoryStream, encodingOptions);
-                String s = _streamToString(memoryStream);
-                sb.Append(s);
+                sb.Append(_streamToString(memoryStream));
                 sb.AppendLine("");
             }
 
-            {
-                String s = _streamToString(rawContentReadStream);
-                sb.Append(s);
-            }
+            sb.Append(_streamToString(rawContentReadStream));
 
-            String str = sb.ToString();
             StreamType = 1;
-            return _stringToStream(str);
+            return _stringToStream(sb.ToString());
         }
 
         private static String _streamToString(Stream stream)
@@ -461,9 +456,7 @@ namespace Rensator.ORF.TransportAgents
         
         public override RoutingAgent CreateAgent(SmtpServer server)
         {
-            RoutingAgent agent = new VSRoutingAgent(server, this.runtimeInfo);
-
-            return agent;
+            return new VSRoutingAgent(server, this.runtimeInfo);
         }
 
         // Fields

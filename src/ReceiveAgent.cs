@@ -183,9 +183,7 @@ namespace Rensator.ORF.TransportAgents
 
         public override SmtpReceiveAgent CreateAgent(SmtpServer server)
         {
-            SmtpReceiveAgent agent = new VSSmtpReceiveAgent(this.runtimeInfo);
-
-            return agent;
+            return new VSSmtpReceiveAgent(this.runtimeInfo);
         }
 
         // Fields

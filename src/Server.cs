@@ -189,7 +189,7 @@ namespace Rensator.ORF.TransportAgents
 
         private object[] EncodeParametersForCallEventBeforeArrival(BeforeArrivalEventProperties props)
         {
-            object[] result = new object[]{
+            return new object[]{
                                               CONNECTOR_PROTOCOL_VERSION
                                             , true
                                             , EVENT_SOURCE_ID
@@ -201,9 +201,7 @@ namespace Rensator.ORF.TransportAgents
                                             , props.EnvelopeRecipient
                                             , props.SMTPSessionID
                                             , props.SMTPMailPerSession
-                                            }; 
-
-            return result;
+                                            };
         }
 
         private object[] EncodeParametersForCallEventOnArrival(OnArrivalEventProperties props)

@@ -7,7 +7,6 @@
  * empty.
  */
 using Microsoft.Exchange.Data.Transport.Smtp;
-using System.Collections.Generic;
 
 namespace Rensator.ORF.TransportAgents
 {
@@ -162,8 +161,8 @@ namespace Rensator.ORF.TransportAgents
             // across events of the same session; it is read here but not written. The stored value
             // must be a boxed int, because the unboxing cast throws for any other type, such as a
             // long.
-            if (((IDictionary<string, object>)eventArgs.SmtpSession.Properties).ContainsKey("X-ORF-SessionMailCounter"))
-                smtpMailPerSession = (int)((IDictionary<string, object>)eventArgs.SmtpSession.Properties)["X-ORF-SessionMailCounter"];
+            if (eventArgs.SmtpSession.Properties.ContainsKey("X-ORF-SessionMailCounter"))
+                smtpMailPerSession = (int)eventArgs.SmtpSession.Properties["X-ORF-SessionMailCounter"];
             else
                 smtpMailPerSession = 0;
         }
