@@ -246,25 +246,12 @@ namespace Rensator.ORF.TransportAgents
 
                 actions = new Actions();
 
-
-                actions.RejectCommand =
-                    Convert.ToBoolean(arrActionsInfo[0])
-                    ;
-                actions.SmtpResponseCode =
-                    Convert.ToUInt32(arrActionsInfo[1])
-                    ;
-                actions.SmtpResponseText =
-                    Convert.ToString(arrActionsInfo[2])
-                    ;
-                actions.CloseConnectionOnRejection =
-                    Convert.ToBoolean(arrActionsInfo[3])
-                    ;
-                actions.RewriteEmail =
-                    Convert.ToBoolean(arrActionsInfo[4])
-                    ;
-                actions.RewriteRecipientList =
-                    Convert.ToBoolean(arrActionsInfo[6])
-                    ;
+                actions.RejectCommand = Convert.ToBoolean(arrActionsInfo[0]);
+                actions.SmtpResponseCode = Convert.ToUInt32(arrActionsInfo[1]);
+                actions.SmtpResponseText = Convert.ToString(arrActionsInfo[2]);
+                actions.CloseConnectionOnRejection = Convert.ToBoolean(arrActionsInfo[3]);
+                actions.RewriteEmail = Convert.ToBoolean(arrActionsInfo[4]);
+                actions.RewriteRecipientList = Convert.ToBoolean(arrActionsInfo[6]);
 
                 actions.InterSessionInfo = Convert.ToString(arrActionsInfo[7]);
 
