@@ -10,7 +10,7 @@ using System.Globalization;
 namespace Rensator.ORF.TransportAgents
 {
     /// <summary>
-    /// Caches & refreshes properties for the Handle BeforeArrival SMTP session event
+    /// Caches and refreshes properties for the Handle BeforeArrival SMTP session event
     /// in a simple format for live access by this agent, and read-only properties
     /// for the event handler.
     /// </summary>
